@@ -208,9 +208,9 @@ namespace VelveMex.Debug
         
 	      XmlElement errorNode = xDoc.CreateElement("exception");
       	
-	      XmlElement exceptionTypeNode = xDoc.CreateElement("exceptionLevel");
-	      exceptionTypeNode.InnerText = Convert.ToString((int)level);
-	      errorNode.AppendChild(exceptionTypeNode);
+	      XmlElement exceptionLevelNode = xDoc.CreateElement("exceptionLevel");
+	      exceptionLevelNode.InnerText = Convert.ToString((int)level);
+	      errorNode.AppendChild(exceptionLevelNode);
       	
 	      XmlElement exceptionClassNode = xDoc.CreateElement("exceptionClass");
 	      exceptionClassNode.InnerText = ex.GetType().ToString();
