@@ -98,7 +98,6 @@ namespace VelveMex.Debug
 
       try
       {
-        int result;
 			  string sqlStatement = String.Format("INSERT INTO {0} (exceptionLevel, exceptionClass, exceptionMessagge, methodSignature, IPAddress, userAgent, httpReferrer, httpMethod, pathAndQuery, dateCreated) VALUES (?exceptionLevel, ?exceptionClass, ?exceptionMessagge, ?methodSignature, ?IPAddress, ?userAgent, ?httpReferrer, ?httpMethod, ?pathAndQuery, ?dateCreated)", ExceptionLoggerTableName);
       
 			  MySqlParameter[] parameters = new MySqlParameter[10];
@@ -114,10 +113,8 @@ namespace VelveMex.Debug
 			  parameters[8] = new MySqlParameter("?pathAndQuery", (req != null ? req.Url.ToString() : string.Empty));
 			  parameters[9] = new MySqlParameter("?dateCreated", DateTime.UtcNow);
       			
-			  result = ExecuteCommandQuery(sqlStatement, parameters);
-      			
 			  // in case of SQL error, we will log to xml
-			  if(result == -1)
+			  if(ExecuteCommandQuery(sqlStatement, parameters) == -1)
 			  {
 				  LogToXml(level, ex, methodSignature, req);
 			  }
@@ -148,9 +145,7 @@ namespace VelveMex.Debug
 		/// </summary>
     public void Log(string message, string methodSignature)
     {
-      Exception e = new Exception(message);
-      
-      Log(LogLevel.Warning, e, methodSignature);
+      Log(LogLevel.Warning, new Exception(message), methodSignature);
     }
 
     private static int ExecuteCommandQuery(string sqlCommandStatement, MySqlParameter[] parameters)
